@@ -4,7 +4,7 @@ using System.Data;
 using System.Data.SqlClient;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using JalviTor.WFMonitor.Properties;
+using JalviTor.WFDashboard.Properties;
 
 namespace DataAccess
 {
@@ -92,11 +92,11 @@ namespace DataAccess
                     command.CommandText = query;
                     if (start != DateTime.MinValue)
                     {
-                        command.Parameters.AddWithValue("@start", start);
+                        command.Parameters.AddWithValue("@startDate", start);
                     }
                     if (end != DateTime.MinValue)
                     {
-                        command.Parameters.AddWithValue("@end", end);
+                        command.Parameters.AddWithValue("@endDate", end);
                     }
                     if (state != 0)
                     {

@@ -52,7 +52,7 @@ namespace JalviTor.WFDashboard.Features.WFDashboardActivation
                 new SPWebConfigModification
                     {
                         Owner = WebConfigModificationOwner, 
-                        Name = "add[@name='Telerik.Web.UI.WebResource.axd']",
+                        Name = "add[@name='Telerik_Web_UI_WebResource_axd']",
                         Type = SPWebConfigModification.SPWebConfigModificationType.EnsureChildNode,
                         Path = @"/configuration/system.web/httpHandlers",
                         Sequence = 0,

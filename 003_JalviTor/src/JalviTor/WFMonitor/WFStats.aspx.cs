@@ -14,7 +14,8 @@ using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.Workflow;
-using JalviTor.WFMonitor.Properties;
+using JalviTor.WFDashboard;
+using JalviTor.WFDashboard.Properties;
 using Telerik.Charting;
 using Telerik.Web.UI;
 
@@ -98,7 +99,7 @@ namespace JalviTor.WFMonitor
         {
             var values = Enum.GetValues(typeof(SPWorkflowState))
                 .Cast<SPWorkflowState>()
-                .Where(state => (value & state) == state)
+                .Where(state => (value & state) == state && state != SPWorkflowState.None)
                 .Select(state => Enum.GetName(typeof(SPWorkflowState), state))
                 .ToArray();
 
@@ -236,10 +237,10 @@ namespace JalviTor.WFMonitor
                     switch (Type)
                     {
                         case "Stop":
-                            WorkflowActions.StopWorkflow(webId, itemId);
+                            SPProxy.CancelWf(webId, itemId);
                             break;
                         case "Resume":
-                            WorkflowActions.ResumeWorkflow(webId, itemId);
+                            SPProxy.RestartWf(webId, itemId);
                             break;
                     }
                 }
