@@ -56,6 +56,21 @@ namespace Host
                 return _path;
             }
 
+            public override string GetFilePath()
+            {
+                return _path;
+            }
+
+            public override string GetPathInfo()
+            {
+                return string.Empty;
+            }
+
+            public override string GetFilePathTranslated()
+            {
+                return Path.Combine(HttpRuntime.AppDomainAppPath, _path.TrimStart('/'));
+            }
+
             public override string GetKnownRequestHeader(int index)
             {
                 return GetUnknownRequestHeader(GetKnownRequestHeaderName(index));

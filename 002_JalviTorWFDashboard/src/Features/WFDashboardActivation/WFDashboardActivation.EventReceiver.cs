@@ -52,11 +52,11 @@ namespace JalviTor.WFDashboard.Features.WFDashboardActivation
                 new SPWebConfigModification
                     {
                         Owner = WebConfigModificationOwner, 
-                        Name = "add[@name='Telerik_Web_UI_WebResource_axd']",
+                        Name = "add[@path='Telerik.Web.UI.WebResource.axd']",
                         Type = SPWebConfigModification.SPWebConfigModificationType.EnsureChildNode,
                         Path = @"/configuration/system.web/httpHandlers",
                         Sequence = 0,
-                        Value = @"<add name='Telerik_Web_UI_WebResource_axd' path='Telerik.Web.UI.WebResource.axd' type='Telerik.Web.UI.WebResource' verb='*' validate='false' />"
+                        Value = @"<add path='Telerik.Web.UI.WebResource.axd' type='Telerik.Web.UI.WebResource' verb='*' validate='false' />"
                     }
             };
 
