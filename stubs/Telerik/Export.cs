@@ -2,6 +2,7 @@
 // project calls: Excel/Word as HTML tables, CSV, and a minimal PDF 1.4 of our own.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Web;
@@ -24,10 +25,12 @@ namespace Telerik.Web.UI
                 v => v.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0 ? v : "\"" + v.Replace("\"", "\"\"") + "\"")) + "\r\n")));
         }
 
-        // A4 landscape, Helvetica 8 pt, header + 50 rows a page; objects: catalog, pages, font, page + content...
+        // A4 landscape, Helvetica at most 8 pt so that the longest line fits, header + 50 rows a page;
+        // objects: catalog, pages, font, page + content...
         internal static void Pdf(GridTableView view)
         {
             var lines = Lines(view).Select(l => string.Join(" | ", l)).ToList();
+            string size = Math.Min(8, 1380.0 / lines.Max(l => l.Length)).ToString("0.#", CultureInfo.InvariantCulture);
             var pageCount = Math.Max(1, (lines.Count + 48) / 50);
             var pdf = new StringBuilder("%PDF-1.4\n");
             var offsets = new List<int>();
@@ -42,7 +45,7 @@ namespace Telerik.Web.UI
             obj("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>");
             for (int page = 0; page < pageCount; page++)
             {
-                var text = new StringBuilder("BT /F1 8 Tf 10 TL 36 559 Td\n");
+                var text = new StringBuilder("BT /F1 " + size + " Tf 10 TL 36 559 Td\n");
                 foreach (string line in lines.Take(1).Concat(lines.Skip(1 + page * 50).Take(50)))
                 {
                     text.Append('(');
