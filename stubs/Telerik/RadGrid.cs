@@ -110,6 +110,7 @@ namespace Telerik.Web.UI
     public class GridTableView
     {
         private GridDataItemCollection items;
+        private List<GridColumn> autoColumns = new List<GridColumn>();
 
         internal GridTableView(RadGrid owner) => OwnerGrid = owner;
 
@@ -127,7 +128,7 @@ namespace Telerik.Web.UI
             get
             {
                 items = Items;
-                return Columns.ToArray();
+                return autoColumns.ToArray();
             }
         }
 
@@ -151,11 +152,11 @@ namespace Telerik.Web.UI
             var list = new GridDataItemCollection();
             if (OwnerGrid.DataSource is DataTable table)
             {
-                var old = Columns.ToList();
-                Columns.Clear();
+                var old = autoColumns;
+                autoColumns = new List<GridColumn>();
                 foreach (DataColumn dc in table.Columns)
                 {
-                    Columns.Add(old.FirstOrDefault(c => c.UniqueName == dc.ColumnName)
+                    autoColumns.Add(old.FirstOrDefault(c => c.UniqueName == dc.ColumnName)
                         ?? new GridColumn { UniqueName = dc.ColumnName, OrderIndex = dc.Ordinal });
                 }
                 var keys = (DataKeyNames ?? "").Split(',').Select(k => k.Trim()).Where(k => k.Length > 0).ToArray();
