@@ -202,17 +202,19 @@ namespace FBA
         private static string GetConfigSts()
         {
             string configToModifyPath = null;
-            ServerManager manager = new ServerManager();
-            Site site = manager.Sites["SharePoint Web Services"];
-            if (site != null)
+            using (ServerManager manager = new ServerManager())
             {
-                // First throws when no application has this path, so the null check below never
-                // sees a missing application; it surfaces as an exception instead.
-                var vdir = (from Application app in site.Applications where app.Path == "/SecurityTokenServiceApplication" select app).First();
-                if (vdir != null)
+                Site site = manager.Sites["SharePoint Web Services"];
+                if (site != null)
                 {
-                    // Only the first virtual directory's physical path is used.
-                    configToModifyPath = vdir.VirtualDirectories[0].PhysicalPath + "\\web.config";
+                    // First throws when no application has this path, so the null check below never
+                    // sees a missing application; it surfaces as an exception instead.
+                    var vdir = (from Application app in site.Applications where app.Path == "/SecurityTokenServiceApplication" select app).First();
+                    if (vdir != null)
+                    {
+                        // Only the first virtual directory's physical path is used.
+                        configToModifyPath = vdir.VirtualDirectories[0].PhysicalPath + "\\web.config";
+                    }
                 }
             }
 

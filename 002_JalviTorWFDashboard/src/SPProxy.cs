@@ -26,7 +26,7 @@ namespace JalviTor.WFDashboard
                 if (needRestart && wfObj.ParentItem == null)
                 {
                     var assoc = wfObj.ParentWeb.WorkflowAssociations.GetAssociationByBaseID(wfObj.ParentAssociation.BaseId);
-                    wfMgr.StartWorkflow(ctx, assoc, wfObj.ParentAssociation.AssociationData, SPWorkflowRunOptions.Asynchronous | SPWorkflowRunOptions.SynchronousAllowPostpone);
+                    wfMgr.StartWorkflow(wfObj.ParentWeb, assoc, wfObj.ParentAssociation.AssociationData, SPWorkflowRunOptions.Asynchronous);
                 }
             }
 		}

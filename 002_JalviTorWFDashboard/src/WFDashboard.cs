@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
@@ -12,7 +13,7 @@ namespace JalviTor.WFDashboard
     {
         private static WFDashboard _instance;
 
-        private Dictionary<string, string> _connectionStrings = new Dictionary<string, string>();
+        private ConcurrentDictionary<string, string> _connectionStrings = new ConcurrentDictionary<string, string>();
 
         private string _ConnectionString
         {

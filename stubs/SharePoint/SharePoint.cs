@@ -221,7 +221,6 @@ namespace Microsoft.SharePoint.Workflow
         All = 4095
     }
 
-    [Flags]
     public enum SPWorkflowRunOptions
     {
         Synchronous = 0,
@@ -322,6 +321,9 @@ namespace Microsoft.SharePoint.Workflow
 
         public void StartWorkflow(object context, SPWorkflowAssociation association, string eventData, SPWorkflowRunOptions runOptions)
         {
+            // A site workflow starts on its web (or no context), with one of the three run modes.
+            if ((context != null && !(context is SPWeb)) || !Enum.IsDefined(typeof(SPWorkflowRunOptions), runOptions))
+                throw new ArgumentException("A site workflow starts on an SPWeb with one run option.");
             Start(association, null, null);
         }
 

@@ -9,7 +9,7 @@ using System.Xml.Linq;
 
 namespace Microsoft.Web.Administration
 {
-    public class ServerManager
+    public class ServerManager : IDisposable
     {
         public ServerManager()
         {
@@ -33,6 +33,11 @@ namespace Microsoft.Web.Administration
                     }).ToList()
                 });
             }
+        }
+
+        // The file is read whole in the constructor, so nothing stays open.
+        public void Dispose()
+        {
         }
 
         public SiteCollection Sites { get; private set; }

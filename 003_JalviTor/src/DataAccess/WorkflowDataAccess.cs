@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
@@ -10,7 +11,7 @@ namespace DataAccess
 {
     class WorkflowDataAccess
     {
-        private Dictionary<string, string> cacheCnnStrs = new Dictionary<string, string>();
+        private ConcurrentDictionary<string, string> cacheCnnStrs = new ConcurrentDictionary<string, string>();
         private static WorkflowDataAccess instance;
 
         private string ConnectionString
