@@ -86,10 +86,10 @@ namespace Host
             Copy(AppDomain.CurrentDomain.BaseDirectory, Path.Combine(site, "bin"), "*.dll");
             Copy(AppDomain.CurrentDomain.BaseDirectory, Path.Combine(site, "bin"), "Host.exe");
             Copy(AppDomain.CurrentDomain.BaseDirectory, Path.Combine(site, "_layouts/15"), "sp.js");
-            Copy(Path.Combine(Root, "002_JalviTorWFDashboard/src"), Path.Combine(site, "_layouts/JalviTor/WFDashboard"), "*.aspx");
-            Copy(Path.Combine(Root, "002_JalviTorWFDashboard/src/Icons"), Path.Combine(site, "_layouts/JalviTor/WFDashboard/Icons"), "*.png");
-            Copy(Path.Combine(Root, "003_JalviTor/src/JalviTor/WFMonitor"), Path.Combine(site, "_layouts/15/JalviTor.WFMonitor"), "*.aspx");
-            Copy(Path.Combine(Root, "003_JalviTor/src/JalviTor/WFMonitor/Images"), Path.Combine(site, "_layouts/15/images/JalviTor.WFMonitor"), "*.png");
+            Copy(Path.Combine(Root, "src/JalviTor/WFDashboard"), Path.Combine(site, "_layouts/JalviTor/WFDashboard"), "*.aspx");
+            Copy(Path.Combine(Root, "src/JalviTor/WFDashboard/Icons"), Path.Combine(site, "_layouts/JalviTor/WFDashboard/Icons"), "*.png");
+            Copy(Path.Combine(Root, "src/JalviTor/WFMonitor"), Path.Combine(site, "_layouts/15/JalviTor.WFMonitor"), "*.aspx");
+            Copy(Path.Combine(Root, "src/JalviTor/WFMonitor/Images"), Path.Combine(site, "_layouts/15/images/JalviTor.WFMonitor"), "*.png");
             SqlServer.SqlServerStandIn.Start(Microsoft.SharePoint.Utilities.StandInSettings.SqlPort, Path.Combine(RunDir, "content.db"));
             Features(true);
 
