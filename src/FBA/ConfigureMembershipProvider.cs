@@ -123,13 +123,13 @@ namespace FBA
             }
         }
 
-        private static void EnsureFbaNodesExist(XmlDocument doc, XmlNode targetWebConfig, string xPath)
+        private static void EnsureFbaNodesExist(XmlDocument doc, XmlNode rootNode, string xPath)
         {
-            XmlNode lastTargetNode = targetWebConfig;
+            XmlNode lastTargetNode = rootNode;
             string[] sectionNames = xPath.Split('/');
             
-            foreach (string node in sectionNames)
-                lastTargetNode = EnsureNodeExists(doc, lastTargetNode, node);
+            foreach (string sectionName in sectionNames)
+                lastTargetNode = EnsureNodeExists(doc, lastTargetNode, sectionName);
         }
 
         private static XmlNode EnsureNodeExists(XmlDocument doc, XmlNode parentNode, string nodeName)
@@ -166,7 +166,7 @@ namespace FBA
 
             // Get the <xml> .. name="AspNetSqlRoleProvider" ... /> 
             // node so that we know which one to replace/update
-            string attributeXPath = targetValue.Attributes[attributeName].Value;
+            string attributeValue = targetValue.Attributes[attributeName].Value;
 
             // Get the parent node of all FBA settings. I.e.:
             // /configuration/system.web/membership/providers
@@ -179,7 +179,7 @@ namespace FBA
             // Find the specific FBA setting
             // i.e., /configuration/system.web/membership/providers/add, name=[specified]
             XmlNode existingTargetValue = configurationNode.SelectSingleNode(
-                                          "add[@" + attributeName + " = \"" + attributeXPath + "\"]");
+                                          "add[@" + attributeName + " = \"" + attributeValue + "\"]");
             
             // If not found, add it
             if (existingTargetValue == null)
@@ -209,11 +209,11 @@ namespace FBA
                 {
                     // First throws when no application has this path, so the null check below never
                     // sees a missing application; it surfaces as an exception instead.
-                    var vdir = (from Application app in site.Applications where app.Path == "/SecurityTokenServiceApplication" select app).First();
-                    if (vdir != null)
+                    var application = (from Application app in site.Applications where app.Path == "/SecurityTokenServiceApplication" select app).First();
+                    if (application != null)
                     {
                         // Only the first virtual directory's physical path is used.
-                        configToModifyPath = vdir.VirtualDirectories[0].PhysicalPath + "\\web.config";
+                        configToModifyPath = application.VirtualDirectories[0].PhysicalPath + "\\web.config";
                     }
                 }
             }
@@ -229,7 +229,7 @@ namespace FBA
         {
             // The first web application of the administration service is taken as the admin site,
             // and its Default zone settings (with fallback) give the folder.
-            var settings = Microsoft.SharePoint.Administration.SPWebService.AdministrationService.WebApplications.First().GetIisSettingsWithFallback(Microsoft.SharePoint.Administration.SPUrlZone.Default);
+            var settings = SPWebService.AdministrationService.WebApplications.First().GetIisSettingsWithFallback(SPUrlZone.Default);
             string configToModifyPath = null;
             if (settings.Path.Exists)
             {
