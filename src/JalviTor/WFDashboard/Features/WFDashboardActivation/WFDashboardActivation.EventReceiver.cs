@@ -109,9 +109,9 @@ namespace JalviTor.WFDashboard.Features.WFDashboardActivation
             var modificationsToRemove = new Collection<SPWebConfigModification>();
 
             // Find modifications.
-            for (int i = webConfigModifications.Count, j = 0; j < i; j++)
+            for (int count = webConfigModifications.Count, i = 0; i < count; i++)
             {
-                var modification = webConfigModifications[j];
+                var modification = webConfigModifications[i];
                 if (modification.Owner == owner)
                 {
                     modificationsToRemove.Add(modification);

@@ -87,9 +87,9 @@ namespace JalviTor.WFMonitor.Features.WFMonitorActivation
             Collection<SPWebConfigModification> mods = webApp.WebConfigModifications;
             Collection<SPWebConfigModification> removals = new Collection<SPWebConfigModification>();
 
-            for (int i = mods.Count, j = 0; j < i; j++)
+            for (int count = mods.Count, i = 0; i < count; i++)
             {
-                SPWebConfigModification mod = mods[j];
+                SPWebConfigModification mod = mods[i];
                 if (mod.Owner == ownerTag) removals.Add(mod);
             }
 
