@@ -129,7 +129,7 @@ namespace JalviTor.WFDashboard
 
         public override TabDefinition GetTabDefinition()
         {
-            var tab = new TabDefinition
+            return new TabDefinition
             {
                 Id = "OperationsRibbon",
                 Title = "Operations",
@@ -171,7 +171,6 @@ namespace JalviTor.WFDashboard
                     },
                 }
             };
-			return tab;
 		}
 		
 		private void Export(string exportFormat)

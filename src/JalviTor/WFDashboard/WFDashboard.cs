@@ -15,7 +15,7 @@ namespace JalviTor.WFDashboard
 
         private ConcurrentDictionary<string, string> _connectionStrings = new ConcurrentDictionary<string, string>();
 
-        private string _ConnectionString
+        private string ConnectionString
         {
             get
             {
@@ -24,29 +24,29 @@ namespace JalviTor.WFDashboard
                 if (_connectionStrings.ContainsKey(SPContext.Current.Site.ID.ToString()))
                     return _connectionStrings[SPContext.Current.Site.ID.ToString()];
                 var content = SPContext.Current.Site.ContentDatabase;
-                var res = content.DatabaseConnectionString;
+                var connectionString = content.DatabaseConnectionString;
                 // Pooling is appended only when the string lacks it, so an existing Pooling
                 // setting is kept.
-                if (!res.Contains("Pooling"))
-                    res += ";Pooling=true";
-                _connectionStrings[SPContext.Current.Site.ID.ToString()] = res;
-                return res;
+                if (!connectionString.Contains("Pooling"))
+                    connectionString += ";Pooling=true";
+                _connectionStrings[SPContext.Current.Site.ID.ToString()] = connectionString;
+                return connectionString;
             }
         }
 
         public DataTable GetCommonData(DateTime start, DateTime end)
         {
-            return GetData(_ConnectionString, Properties.Resources.WFCommon, start, end, 0);
+            return GetData(ConnectionString, Properties.Resources.WFCommon, start, end, 0);
         }
 
         public DataTable GetDetailsData(DateTime start, DateTime end, int state)
         {
-            return GetData(_ConnectionString, Properties.Resources.WFDetails, start, end, state);
+            return GetData(ConnectionString, Properties.Resources.WFDetails, start, end, state);
         }
 
         public DataTable GetAllData()
         {
-            return GetData(_ConnectionString, Properties.Resources.WFAll, DateTime.MinValue, DateTime.MinValue, 0);
+            return GetData(ConnectionString, Properties.Resources.WFAll, DateTime.MinValue, DateTime.MinValue, 0);
         }
 
         private static DataTable GetData(string cnnStr, string query, DateTime start, DateTime end, int state)

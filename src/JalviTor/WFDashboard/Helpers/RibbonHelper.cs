@@ -29,15 +29,13 @@ namespace JalviTor.WFDashboard.Helpers
 
         public static ButtonDefinition GetRibbonButton(string title, string command, string img)
         {
-            ButtonDefinition btn = new ButtonDefinition
+            return new ButtonDefinition
                          {
-                             Id = string.Format("{0}", title.GetHashCode()),
-                             Title = string.Format("{0}", title),
+                             Id = title.GetHashCode().ToString(),
+                             Title = title,
                              CommandJavaScript = command,
                              Image = GetImageDefinition(img)
                          };
-
-            return btn;
         }
 
         /// <summary>
