@@ -35,20 +35,20 @@ namespace DataAccess
 
         public DataTable GetSummary(DateTime start, DateTime end)
         {
-            return ExcuteQuery(ConnectionString, Resources.WFCommon, start, end, 0);
+            return ExecuteQuery(ConnectionString, Resources.WFCommon, start, end, 0);
         }
 
         public DataTable GetDetails(DateTime start, DateTime end, int state)
         {
-            return ExcuteQuery(ConnectionString, Resources.WFDetails, start, end, state);
+            return ExecuteQuery(ConnectionString, Resources.WFDetails, start, end, state);
         }
 
         public DataTable GetAll()
         {
-            return ExcuteQuery(ConnectionString, Resources.WFAll, DateTime.MinValue, DateTime.MinValue, 0);
+            return ExecuteQuery(ConnectionString, Resources.WFAll, DateTime.MinValue, DateTime.MinValue, 0);
         }
 
-        private static DataTable ExcuteQuery(string cnnStr, string query, DateTime start, DateTime end, int state)
+        private static DataTable ExecuteQuery(string cnnStr, string query, DateTime start, DateTime end, int state)
         {
             QueryContext action = new QueryContext()
                 {

@@ -35,14 +35,14 @@ namespace JalviTor.WFMonitor
             Application["RadScriptManager"] = "ScriptManager1";
             if (Page.Request[ExportTo] == "Export")
             {
-                string exportDataFile = Page.Request["Datafile"];
-                ExportGrid(exportDataFile);
+                string exportFormat = Page.Request["Datafile"];
+                ExportGrid(exportFormat);
             }
 
             if (Page.Request[OperateTo] == "Operate")
             {
-                string operationDataFile = Page.Request["Datafile"];
-                OperateGrid(operationDataFile);
+                string operation = Page.Request["Datafile"];
+                OperateGrid(operation);
                 RadGrid1.Rebind();
             }
 
@@ -52,12 +52,12 @@ namespace JalviTor.WFMonitor
         {
             WorkflowDataAccess helper = WorkflowDataAccess.Instance;
             DataTable dataTable = helper.GetAll();
-            ExtendeDataTable(ref dataTable);
+            ExtendDataTable(ref dataTable);
 
             RadGrid1.DataSource = dataTable;
         }
 
-        private static void ExtendeDataTable(ref DataTable dataTable)
+        private static void ExtendDataTable(ref DataTable dataTable)
         {
             if (!dataTable.Columns.Contains(WFCommon.Column_State) && dataTable.Columns.Contains(WFCommon.Column_State_Value))
             {
@@ -86,10 +86,10 @@ namespace JalviTor.WFMonitor
             {
                 for (int i = 0; i < dataTable.Rows.Count; i++)
                 {
-                    string str = dataTable.Rows[i][WFCommon.Column_FailureMessage] as string;
-                    if (str != null && str.Contains("<"))
+                    string failureMessage = dataTable.Rows[i][WFCommon.Column_FailureMessage] as string;
+                    if (failureMessage != null && failureMessage.Contains("<"))
                     {
-                        dataTable.Rows[i][WFCommon.Column_FailureMessage] = str.Remove(str.IndexOf('<'));
+                        dataTable.Rows[i][WFCommon.Column_FailureMessage] = failureMessage.Remove(failureMessage.IndexOf('<'));
                     }
                 }
             }
@@ -133,7 +133,7 @@ namespace JalviTor.WFMonitor
 
         public override TabDefinition GetTabDefinition()
         {
-            TabDefinition fluentEditorTab = new TabDefinition
+            return new TabDefinition
             {
                 Id = "WMTab",
                 Title = WFCommon.Column_Export,
@@ -165,8 +165,6 @@ namespace JalviTor.WFMonitor
                     }
                 }
             };
-
-            return fluentEditorTab;
         }
 
         public ButtonDefinition GetCommandButton(string operation)
@@ -191,25 +189,25 @@ namespace JalviTor.WFMonitor
             return commandButton;
         }
 
-        public ButtonDefinition GetExportButton(string Type)
+        public ButtonDefinition GetExportButton(string format)
         {
             ButtonDefinition commandButton = new ButtonDefinition
             {
-                Id = string.Format("Export{0}", Type),
-                Title = string.Format("Export Data To {0}", Type),
-                CommandJavaScript = string.Format("ExportData(WFStats.exportDataUrl + escape(_spPageContextInfo.webServerRelativeUrl) + '/_layouts/15/JalviTor.WFMonitor/WFStats.aspx', '{0}', WFStats.exportDataCookie)", Type)
+                Id = string.Format("Export{0}", format),
+                Title = string.Format("Export Data To {0}", format),
+                CommandJavaScript = string.Format("ExportData(WFStats.exportDataUrl + escape(_spPageContextInfo.webServerRelativeUrl) + '/_layouts/15/JalviTor.WFMonitor/WFStats.aspx', '{0}', WFStats.exportDataCookie)", format)
             };
             commandButton.Image = new ImageDefinition
             {
-                Url16 = string.Format("/_layouts/15/images/JalviTor.WFMonitor/{0}16.png", Type),
-                Url32 = string.Format("/_layouts/15/images/JalviTor.WFMonitor/{0}32.png", Type)
+                Url16 = string.Format("/_layouts/15/images/JalviTor.WFMonitor/{0}16.png", format),
+                Url32 = string.Format("/_layouts/15/images/JalviTor.WFMonitor/{0}32.png", format)
             };
             return commandButton;
         }
 
-        private void ExportGrid(string Type)
+        private void ExportGrid(string format)
         {
-            switch (Type)
+            switch (format)
             {
                 case "Excel":
                     RadGrid1.MasterTableView.ExportToExcel();
@@ -226,7 +224,7 @@ namespace JalviTor.WFMonitor
             }
         }
 
-        private void OperateGrid(string Type)
+        private void OperateGrid(string operation)
         {
             foreach (GridDataItem dataItem in RadGrid1.MasterTableView.Items)
             {
@@ -234,7 +232,7 @@ namespace JalviTor.WFMonitor
                 {
                     Guid itemId = (Guid)dataItem.GetDataKeyValue(WFCommon.Column_ListItemID);
                     Guid webId = (Guid)dataItem.GetDataKeyValue(WFCommon.Column_ListWebID);
-                    switch (Type)
+                    switch (operation)
                     {
                         case "Stop":
                             SPProxy.CancelWf(webId, itemId);
